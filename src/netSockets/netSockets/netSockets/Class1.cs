@@ -13,6 +13,7 @@ namespace netSockets
 
         public Sockets()
         {
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
         }
 
         // Open Socket
