@@ -106,7 +106,8 @@ namespace netSockets.Tests
             {
                 using (TcpClient c = listener.AcceptTcpClient())
                 {
-                    c.GetStream().Write(new byte[] { 0x20, 0x47, 0x72, 0xFC, 0xDF, 0x65, 0x00 });
+                    c.GetStream().Write(new byte[] { 0x20, 0x47, 0x72, 0xFC, 0xDF, 0x65, 0x20 });
+                    c.GetStream().Write(Encoding.ASCII.GetBytes(new string('o', 5000) + "\0"));
                 }
             });
             TcpClient s = sockets.Socket_Open("127.0.0.1", Port(listener), 5);
@@ -114,7 +115,7 @@ namespace netSockets.Tests
             Assert.True(sockets.Socket_Receive(s, out string text));
             sockets.Socket_Close(s);
 
-            Assert.Equal("Grüße" + Environment.NewLine + Environment.NewLine, text);
+            Assert.Equal("Grüße " + new string('o', 5000) + Environment.NewLine, text);
             await peer;
             listener.Stop();
         }

@@ -110,9 +110,9 @@ namespace netSockets
                 do
                 {
                     iBytes = stream.Read(bytes, 0, bytes.Length);
-                    sValue += System.Text.Encoding.GetEncoding(1252).GetString(bytes, 0, iBytes).Replace((char)0, ' ').Trim() +
-                             Environment.NewLine;
+                    sValue += System.Text.Encoding.GetEncoding(1252).GetString(bytes, 0, iBytes);
                 } while (iBytes > 0);
+                sValue = sValue.Replace((char)0, ' ').Trim() + Environment.NewLine;
             }
             catch
             {
