@@ -3,6 +3,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -136,6 +137,34 @@ namespace netSockets.Tests
             Assert.Equal(cp1252.GetBytes(second), Accepted(listener));
             listener.Stop();
             File.Delete(file);
+        }
+
+        [Fact]
+        public void LoadMarcFile_EndsWhenTheServerStopsAfterTheFirstRecord()
+        {
+            // The first record outgrows the socket buffers, so it is sent only after the server stops
+            string first = new string('a', 5000000) + (char)29;
+            foreach ((string records, int result) in new[] { (first, 1), (first + "00002" + (char)29, -1) })
+            {
+                string file = Path.GetTempFileName();
+                File.WriteAllText(file, records, Encoding.GetEncoding(1252));
+                TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+                listener.Server.ReceiveBufferSize = 1024;
+                listener.Start();
+                Thread peer = new Thread(() =>
+                {
+                    using (TcpClient c = listener.AcceptTcpClient())
+                    {
+                        listener.Stop();
+                        c.GetStream().CopyTo(Stream.Null);
+                    }
+                });
+                peer.Start();
+
+                Assert.Equal(result, sockets.Socket_Load_MARC_File("127.0.0.1", Port(listener), 5, file));
+                peer.Join();
+                File.Delete(file);
+            }
         }
 
         [Fact]

@@ -191,7 +191,10 @@ namespace netSockets
                     if (b == false)
                     {
                         // socket needs closing
-                        Socket_Close(s);
+                        if (s != null)
+                        {
+                            Socket_Close(s);
+                        }
                         s = Socket_Open(address, lPort, lTimeout);
                         if (s == null)
                         {
@@ -222,7 +225,10 @@ namespace netSockets
             sr.Close();
             fsr.Close();
 
-            Socket_Close(s);
+            if (s != null)
+            {
+                Socket_Close(s);
+            }
 
             fsr.Close();
 
