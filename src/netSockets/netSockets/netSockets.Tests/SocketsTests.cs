@@ -148,9 +148,8 @@ namespace netSockets.Tests
             {
                 string file = Path.GetTempFileName();
                 File.WriteAllText(file, records, Encoding.GetEncoding(1252));
-                TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+                TcpListener listener = Listen();
                 listener.Server.ReceiveBufferSize = 1024;
-                listener.Start();
                 Thread peer = new Thread(() =>
                 {
                     using (TcpClient c = listener.AcceptTcpClient())
