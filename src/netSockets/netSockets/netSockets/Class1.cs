@@ -62,8 +62,7 @@ namespace netSockets
             string SendReceive = "";
             sValue = "";
 
-            Byte[] bytes = new Byte[System.Text.Encoding.GetEncoding(1252).GetByteCount(sData)];
-            bytes = System.Text.Encoding.GetEncoding(1252).GetBytes(sData);
+            Byte[] bytes = System.Text.Encoding.GetEncoding(1252).GetBytes(sData);
             try
             {
                 stream = s.GetStream();
