@@ -44,9 +44,7 @@ namespace netSockets
         // Send text via Network
         public bool Socket_Send(TcpClient s, string sData)
         {
-            string sTmp = "";
-
-            return Socket_Send(s, sData, false, out sTmp);
+            return Socket_Send(s, sData, false, out _);
         }
 
         public bool Socket_Send(object s, string sData, bool bool_receipt, out string sValue)
